@@ -165,5 +165,18 @@ namespace torneTec.PatchCreator.ISPBinary.Tests
 
             Assert.Equal(new[] { "2.1" }, ExtensionVersions(Product(XDocument.Load(instance), "Alpha")));
         }
+
+        [Theory]
+        [InlineData(@"<InstallationSetInstance SchemaVersion=""1.0""><Product UniqueName=""Alpha"" Version=""2.0""><ProductExtensions Version=""2.1"" /></Product></InstallationSetInstance>", ActionResult.Success)]
+        [InlineData(@"<InstallationSetInstance SchemaVersion=""2.0""><Product UniqueName=""Alpha"" Version=""2.0""><ProductExtensions><ProductExtension Version=""2.1"" /></ProductExtensions></Product></InstallationSetInstance>", ActionResult.Success)]
+        [InlineData(@"<InstallationSetInstance SchemaVersion=""2.0""><Product Version=""2.0"" /></InstallationSetInstance>", ActionResult.Failure)]
+        public void Validate_AfterInstall_AcceptsOldSchemaElseNewSchemaElseFails(string xml, ActionResult expected)
+        {
+            WriteInstance(xml);
+            Session session = NewSession(install: true);
+            CustomActions.CustomActionInfo(session);
+
+            Assert.Equal(expected, CustomActions.Validate(session));
+        }
     }
 }
