@@ -37,13 +37,17 @@ namespace torneTec.PatchCreator.ISPBinary.Tests
         {
             Directory.SetCurrentDirectory(_startFolder);
             Directory.Delete(_root, true);
-            if (Directory.Exists(PatchInstallerTempFolder))
+            string keptFolder = Path.Combine(PatchInstallerTempFolder, "IspBinary");
+            if (Directory.Exists(keptFolder))
             {
-                Directory.Delete(PatchInstallerTempFolder, true);
+                Directory.Delete(keptFolder, true);
             }
-            if (Directory.Exists(TorneTecFolder) && !Directory.EnumerateFileSystemEntries(TorneTecFolder).Any())
+            foreach (string folder in new[] { PatchInstallerTempFolder, TorneTecFolder })
             {
-                Directory.Delete(TorneTecFolder);
+                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
+                {
+                    Directory.Delete(folder);
+                }
             }
         }
 
