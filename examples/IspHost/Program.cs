@@ -34,10 +34,7 @@ foreach (XElement row in sessionFile.Elements("Row"))
 }
 
 string packageFolder = Directory.CreateTempSubdirectory("IspHost").FullName;
-foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "CustomActionInfo.xml"))
-{
-    File.Copy(file, Path.Combine(packageFolder, Path.GetFileName(file)));
-}
+File.Copy(Path.Combine(AppContext.BaseDirectory, "CustomActionInfo.xml"), Path.Combine(packageFolder, "CustomActionInfo.xml"));
 string startFolder = Directory.GetCurrentDirectory();
 Directory.SetCurrentDirectory(packageFolder);
 try

@@ -20,6 +20,7 @@ namespace torneTec.PatchCreator.ISPBinary.Tests
         private static readonly string TorneTecFolder =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "torneTec");
         private static readonly string PatchInstallerTempFolder = Path.Combine(TorneTecFolder, "PatchInstaller_Temp");
+        private static readonly string KeptFolder = Path.Combine(PatchInstallerTempFolder, "IspBinary");
 
         private readonly string _startFolder = Directory.GetCurrentDirectory();
         private readonly string _root = Directory.CreateTempSubdirectory("IspTests").FullName;
@@ -37,10 +38,9 @@ namespace torneTec.PatchCreator.ISPBinary.Tests
         {
             Directory.SetCurrentDirectory(_startFolder);
             Directory.Delete(_root, true);
-            string keptFolder = Path.Combine(PatchInstallerTempFolder, "IspBinary");
-            if (Directory.Exists(keptFolder))
+            if (Directory.Exists(KeptFolder))
             {
-                Directory.Delete(keptFolder, true);
+                Directory.Delete(KeptFolder, true);
             }
             foreach (string folder in new[] { PatchInstallerTempFolder, TorneTecFolder })
             {
@@ -108,7 +108,7 @@ namespace torneTec.PatchCreator.ISPBinary.Tests
             XElement extension = Assert.Single(confirmed.Elements("ProductExtension"));
             Assert.Equal("Alpha", (string)extension.Attribute("Product"));
             Assert.Equal("2.1", (string)extension.Attribute("Version"));
-            XDocument kept = XDocument.Load(Path.Combine(PatchInstallerTempFolder, "IspBinary", "CustomActionInfo.xml"));
+            XDocument kept = XDocument.Load(Path.Combine(KeptFolder, "CustomActionInfo.xml"));
             Assert.Equal(written.ToString(), kept.ToString());
         }
 
