@@ -38,9 +38,9 @@ namespace torneTec.PatchCreator.ISPBinary
         {
             try
             {
-                string tmpstring = _verifyPath.Substring(_verifyPath.IndexOf("'") + 1);
-                string tmpstring2 = tmpstring.Substring(tmpstring.IndexOf("'"));
-                return tmpstring.Substring(0, tmpstring.Length - tmpstring2.Length);
+                string afterOpeningQuote = _verifyPath.Substring(_verifyPath.IndexOf("'") + 1);
+                string fromClosingQuote = afterOpeningQuote.Substring(afterOpeningQuote.IndexOf("'"));
+                return afterOpeningQuote.Substring(0, afterOpeningQuote.Length - fromClosingQuote.Length);
             }
             catch (Exception e)
             {
@@ -78,9 +78,9 @@ namespace torneTec.PatchCreator.ISPBinary
         {
             try
             {
-                string tmpstring = _elementPath.Substring(_elementPath.IndexOf("'") + 1);
-                string tmpstring2 = tmpstring.Substring(tmpstring.IndexOf("'"));
-                return tmpstring.Substring(0, tmpstring.Length - tmpstring2.Length);
+                string afterOpeningQuote = _elementPath.Substring(_elementPath.IndexOf("'") + 1);
+                string fromClosingQuote = afterOpeningQuote.Substring(afterOpeningQuote.IndexOf("'"));
+                return afterOpeningQuote.Substring(0, afterOpeningQuote.Length - fromClosingQuote.Length);
             }
             catch (Exception e)
             {
