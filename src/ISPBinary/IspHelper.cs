@@ -53,39 +53,37 @@ namespace torneTec.PatchCreator.ISPBinary
                 //               >  parameter = return true;
                 if (installationSetInstanceNode.Attributes != null)
                 {
-                    XmlAttribute sv_attribute = installationSetInstanceNode.Attributes["SchemaVersion"];
-
-                    var schemaVersion = sv_attribute.InnerText;
+                    var schemaVersion = installationSetInstanceNode.Attributes["SchemaVersion"].InnerText;
 
                     //Majorversion to Minorversion fix
-                    if (short.TryParse(schemaVersion, out var tmpMajor))
+                    if (short.TryParse(schemaVersion, out var schemaMajor))
                     {
-                        schemaVersion = tmpMajor + ".0";
+                        schemaVersion = schemaMajor + ".0";
                     }
-                    if (short.TryParse(version, out var tmpMinor))
+                    if (short.TryParse(version, out var versionMajor))
                     {
-                        version = tmpMinor + ".0";
+                        version = versionMajor + ".0";
                     }
 
-                    string[] tmp_v = schemaVersion.Split('.');
-                    string[] v = version.Split('.');
+                    string[] schemaVersionParts = schemaVersion.Split('.');
+                    string[] versionParts = version.Split('.');
 
-                    if (Convert.ToInt16(tmp_v[0]) < Convert.ToInt16(v[0]))
+                    if (Convert.ToInt16(schemaVersionParts[0]) < Convert.ToInt16(versionParts[0]))
                     {
                         return false;
                     }
 
-                    if (Convert.ToInt16(tmp_v[0]) > Convert.ToInt16(v[0]))
+                    if (Convert.ToInt16(schemaVersionParts[0]) > Convert.ToInt16(versionParts[0]))
                     {
                         return true;
                     }
 
-                    if (Convert.ToInt16(tmp_v[1]) < Convert.ToInt16(v[1]))
+                    if (Convert.ToInt16(schemaVersionParts[1]) < Convert.ToInt16(versionParts[1]))
                     {
                         return false;
                     }
 
-                    if (Convert.ToInt16(tmp_v[1]) > Convert.ToInt16(v[1]))
+                    if (Convert.ToInt16(schemaVersionParts[1]) > Convert.ToInt16(versionParts[1]))
                     {
                         return true;
                     }
