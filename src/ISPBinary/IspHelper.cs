@@ -103,8 +103,7 @@ namespace torneTec.PatchCreator.ISPBinary
         {
             try
             {
-                var currentDirectory = Directory.GetCurrentDirectory();
-                DirectoryInfo di = new DirectoryInfo(currentDirectory);
+                DirectoryInfo di = new DirectoryInfo(Directory.GetCurrentDirectory());
                 if (di.Exists)
                 {
                     FileInfo[] customActionInfoFiles = di.GetFiles(CustomActionInfoFileName, SearchOption.TopDirectoryOnly);
@@ -128,9 +127,7 @@ namespace torneTec.PatchCreator.ISPBinary
                                 {
                                     var parameter = node.InnerText.Substring(
                                         1, node.InnerText.IndexOf(']') - 1);
-                                    var nodeText = node.InnerText.Replace("[" + parameter + "]", session[parameter]);
-
-                                    node.InnerText = nodeText;
+                                    node.InnerText = node.InnerText.Replace("[" + parameter + "]", session[parameter]);
                                 }
                                 else
                                 {
@@ -153,7 +150,7 @@ namespace torneTec.PatchCreator.ISPBinary
                                 // product/installationsetinstance available, seems to be a install
                                 if (productsNode != null && productsNode.Attributes != null && doc.DocumentElement != null)
                                 {
-                                    XmlAttribute att = (doc.CreateAttribute(default, "execute", doc.DocumentElement.NamespaceURI));
+                                    XmlAttribute att = doc.CreateAttribute(default, "execute", doc.DocumentElement.NamespaceURI);
                                     att.Value = "yes";
                                     productsNode.Attributes.Append(att);
 
@@ -169,7 +166,7 @@ namespace torneTec.PatchCreator.ISPBinary
                                 // no product/installationsetinstance, seems to be an un-install
                                 if (productsNode != null && productsNode.Attributes != null && doc.DocumentElement != null)
                                 {
-                                    XmlAttribute att = (doc.CreateAttribute(default, "execute", doc.DocumentElement.NamespaceURI));
+                                    XmlAttribute att = doc.CreateAttribute(default, "execute", doc.DocumentElement.NamespaceURI);
                                     att.Value = "no";
                                     productsNode.Attributes.Append(att);
 
@@ -550,8 +547,7 @@ namespace torneTec.PatchCreator.ISPBinary
                                         reader.Close();
                                     }
 
-                                    ValidationEventHandler eventHandler = new ValidationEventHandler(ValidationEventHandler);
-                                    doc.Validate(eventHandler);
+                                    doc.Validate(ValidationEventHandler);
                                     session.Log(Properties.Resources.ISP_BlankComment + "End validating old schema... " + installationSetInstanceFile.FullName);
 
                                     continue;
@@ -583,8 +579,7 @@ namespace torneTec.PatchCreator.ISPBinary
                                 reader.Close();
                             }
 
-                            ValidationEventHandler eventHandler = new ValidationEventHandler(ValidationEventHandler);
-                            doc.Validate(eventHandler);
+                            doc.Validate(ValidationEventHandler);
                             session.Log(Properties.Resources.ISP_BlankComment + "End validating new schema... " + installationSetInstanceFile.FullName);
                                     }
                                     catch (Exception ex2)
