@@ -243,8 +243,8 @@ namespace torneTec.PatchCreator.ISPBinary
                     if (Directory.Exists(PatchInstallerTempPath) && !Directory.EnumerateFiles(PatchInstallerTempPath, "*", SearchOption.AllDirectories).Any())
                     {
                         session.Log("Deleting PatchInstaller temporary folder because it is empty...");
-                        DirectoryInfo di_pipath = new DirectoryInfo(PatchInstallerTempPath);
-                        di_pipath.Delete();
+                        DirectoryInfo patchInstallerTempDirectory = new DirectoryInfo(PatchInstallerTempPath);
+                        patchInstallerTempDirectory.Delete();
                     }
                 }
             }
@@ -481,14 +481,14 @@ namespace torneTec.PatchCreator.ISPBinary
             {
                 if (string.IsNullOrEmpty(versionString))
                 {
-                    var pversion = product.Attributes["Version"].InnerText;
+                    var productVersion = product.Attributes["Version"].InnerText;
 
-                    string[] numbersInPVersion = Regex.Split(pversion, "[Hpba]");
-                    if (numbersInPVersion.Length > 1)
+                    string[] numbersInProductVersion = Regex.Split(productVersion, "[Hpba]");
+                    if (numbersInProductVersion.Length > 1)
                     {
-                        product.Attributes["Version"].InnerText = numbersInPVersion[0];
+                        product.Attributes["Version"].InnerText = numbersInProductVersion[0];
                     }
-                    session.Log(Properties.Resources.ISP_BlankComment + "Changing ... Product-Version of product " + product.Attributes["UniqueName"].Value + " from " + pversion + " to " + numbersInPVersion[0]);
+                    session.Log(Properties.Resources.ISP_BlankComment + "Changing ... Product-Version of product " + product.Attributes["UniqueName"].Value + " from " + productVersion + " to " + numbersInProductVersion[0]);
                 }
                 else
                 {
@@ -536,9 +536,9 @@ namespace torneTec.PatchCreator.ISPBinary
                                         session.Log(Properties.Resources.ISP_ValidationFail + "Error: Could not load Schema file!");
                                         throw new Exception("Error: Could not load Schema file!");
                                     }
-                                    XmlSchema xm = XmlSchema.Read(schemaStream, null);
+                                    XmlSchema oldSchema = XmlSchema.Read(schemaStream, null);
 
-                                    settings.Schemas.Add(xm);
+                                    settings.Schemas.Add(oldSchema);
 
                                     XmlDocument doc = new XmlDocument();
                                     using (XmlReader reader = XmlReader.Create(installationSetInstanceFile.FullName, settings))
@@ -568,9 +568,9 @@ namespace torneTec.PatchCreator.ISPBinary
                                 session.Log(Properties.Resources.ISP_ValidationFail + "Error: Could not load Schema file!");
                                 throw new Exception("Error: Could not load Schema file!");
                             }
-                                        XmlSchema xmNew = XmlSchema.Read(schemaStream, null);
+                                        XmlSchema newSchema = XmlSchema.Read(schemaStream, null);
 
-                                        settings.Schemas.Add(xmNew);
+                                        settings.Schemas.Add(newSchema);
 
                             XmlDocument doc = new XmlDocument();
                             using (XmlReader reader = XmlReader.Create(installationSetInstanceFile.FullName, settings))
